@@ -22,7 +22,7 @@ namespace AQFramework.Utilities
 		public static string GetParentCurrentExePath()
 		{
 			string firstPath = GetCurrentExePath();
-			string secondPath = firstPath.Substring(0, firstPath.LastIndexOf(@"\"));
+			string secondPath = firstPath.Substring(0, firstPath.LastIndexOf(Path.DirectorySeparatorChar));
 			return secondPath;
 		}
 
@@ -36,7 +36,7 @@ namespace AQFramework.Utilities
 		{
 			if (!File.Exists(FilePath))
 			{
-				string folderPath = FilePath.Substring(0, FilePath.LastIndexOf(@"\"));
+				string folderPath = FilePath.Substring(0, FilePath.LastIndexOf(Path.DirectorySeparatorChar));
 				if (CheckFolder(folderPath)) File.WriteAllText(FilePath, "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration />");
 				return false;
 			}
@@ -56,7 +56,7 @@ namespace AQFramework.Utilities
 			{
 				try
 				{
-					string parentPath = Path.Substring(0, Path.LastIndexOf(@"\"));
+					string parentPath = Path.Substring(0, Path.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
 					if (CheckFolder(parentPath))
 					{
 						Directory.CreateDirectory(Path);

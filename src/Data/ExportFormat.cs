@@ -1,0 +1,8 @@
+namespace AQFramework.Data
+{
+	public enum ExportFormat
+	{
+		Excel2003,
+		Excel2007
+	}
+}

@@ -54,12 +54,13 @@ namespace AQFramework.Data
 			}
 
 			filePath = Path.Combine(Path.GetDirectoryName(filePath_), Path.GetFileNameWithoutExtension(filePath_) + fileExt);
+			if (File.Exists(filePath)) File.Delete(filePath);
 
 			var j = 0;
 			string wsnameCheck = "";
 			if (fileExt == ".xlsx" || fileExt == ".xls")
 			{
-				string tmpFile = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(filePath) + ".xlsx"); ;
+				string tmpFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + "_" + Path.GetFileNameWithoutExtension(filePath) + ".xlsx"); ;
 				if (File.Exists(tmpFile)) File.Delete(tmpFile);
 				FileInfo newTmpFile = new FileInfo(tmpFile);
 				wsnameCheck = "";
@@ -170,7 +171,7 @@ namespace AQFramework.Data
 				String str = "", str1 = "", strHeader = "";
 				for (int k = 0; k < dt.Columns.Count; k++)
 				{
-					strHeader += dt.Columns[k].ColumnName + ",";
+					strHeader += (dt.Columns[k].ColumnName.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + dt.Columns[k].ColumnName.Replace("\"", "\"\"") + "\"" : dt.Columns[k].ColumnName) + ",";
 				}
 				if (IsPrintHeader)
 					sw.WriteLine(strHeader);
@@ -182,10 +183,10 @@ namespace AQFramework.Data
 					{
 						str1 = dt.Rows[i][j].ToString();
 						if (str1 == null) { str1 = ""; }
-						if (str1.Contains(","))
+						if (str1.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0)
 						{
 							str1 = "\""
-							+ str1 +
+							+ str1.Replace("\"", "\"\"") +
 							"\"";
 						}
 						str += str1 + ",";
@@ -213,7 +214,7 @@ namespace AQFramework.Data
 					{
 						if (ex.ExcelGetVersion(fileExcel) == "95")
 						{
-							string strUrl2 = Path.Combine(Path.GetTempPath(), Path.GetFileName(fileExcel));
+							string strUrl2 = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + "_" + Path.GetFileName(fileExcel));
 							ex.ExcelConvert("Excel95to97", fileExcel, strUrl2);
 							if (File.Exists(strUrl2))
 							{
@@ -301,7 +302,7 @@ namespace AQFramework.Data
 									double d = (double)(value as double?).GetValueOrDefault();
 									if (d != 0)
 									{
-										var format = (oSheet as ExcelWorksheet).Column(iCol).Style.Numberformat.Format;
+										var format = (oSheet as ExcelWorksheet).Cells[iRow, iCol].Style.Numberformat.Format.Contains(@"/yy") ? (oSheet as ExcelWorksheet).Cells[iRow, iCol].Style.Numberformat.Format : (oSheet as ExcelWorksheet).Column(iCol).Style.Numberformat.Format;
 										format = format.Replace("m", "M");
 										var date = DateTime.FromOADate(d);
 										if (row.Table.Columns[k].DataType == typeof(DateTime))

@@ -61,17 +61,24 @@ namespace AQFramework.Tests
 				ExcelWorksheet ws = package.Workbook.Worksheets["Orders"];
 				Assert.Equal("FFFF0000", ws.Column(2).Style.Fill.BackgroundColor.Rgb);
 				Assert.Equal("@", ws.Column(1).Style.Numberformat.Format);
+				ws.Column(3).Style.Numberformat.Format = "General";
+				ws.Cells[4, 3].Value = new DateTime(2025, 1, 2);
+				ws.Cells[4, 3].Style.Numberformat.Format = "dd/mm/yyyy";
+				package.Save();
 			}
+			Assert.Equal("02/01/2025", ExcelHelper.ToDataTable(file).Rows[2]["Day"]);
 		}
 
 		[Fact]
 		public void ToExcel_DataTable_WritesOneSheet()
 		{
-			string file = Path.Combine(folder, "table.xlsx");
-			ExcelHelper.ToExcel(MakeDataSet().Tables[0], file);
+			string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".xlsx");
+			ExcelHelper.ToExcel(MakeDataSet().Tables[0], Path.ChangeExtension(file, ".xls"));
+			ExcelHelper.ToExcel(MakeDataSet().Tables[0], Path.ChangeExtension(file, ".xls"));
 
 			Assert.Equal(new[] { "Orders" }, SheetNames(file));
 			AssertOrders(ExcelHelper.ToDataTable(file));
+			File.Delete(file);
 		}
 
 		[Fact]
@@ -92,7 +99,7 @@ namespace AQFramework.Tests
 		[Fact]
 		public void ToDataTable_ReadsExcel95()
 		{
-			string file = Path.Combine(folder, "Stock95.xls");
+			string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".xls");
 			File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "Stock95.xls"), file);
 
 			Assert.Equal(new[] { "Stock" }, SheetNames(file));
@@ -100,6 +107,8 @@ namespace AQFramework.Tests
 			Assert.Equal(new[] { "Item", "Qty", "Price" }, dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
 			Assert.Equal(new object[] { "Pen", 3.0, 1.5 }, dt.Rows[0].ItemArray);
 			Assert.Equal(new object[] { "Ink", 12.0, 0.25 }, dt.Rows[1].ItemArray);
+			Assert.True(File.Exists(file));
+			File.Delete(file);
 		}
 
 		[Fact]
@@ -114,6 +123,12 @@ namespace AQFramework.Tests
 
 			ExcelHelper.ToCsv(ds.Tables["Items"], Path.Combine(folder, "items.csv"), false);
 			Assert.Equal(new[] { "A1," }, File.ReadAllLines(Path.Combine(folder, "items.csv")));
+
+			DataTable quoted = new DataTable();
+			quoted.Columns.Add("A,B", typeof(string));
+			quoted.Rows.Add("say \"hi\"\nbye");
+			ExcelHelper.ToCsv(quoted, Path.Combine(folder, "quoted.csv"));
+			Assert.Equal("\"A,B\"," + Environment.NewLine + "\"say \"\"hi\"\"\nbye\"," + Environment.NewLine, File.ReadAllText(Path.Combine(folder, "quoted.csv")));
 		}
 
 		[Fact]

@@ -60,7 +60,7 @@ namespace AQFramework.Data
 			string wsnameCheck = "";
 			if (fileExt == ".xlsx" || fileExt == ".xls")
 			{
-				string tmpFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + "_" + Path.GetFileNameWithoutExtension(filePath) + ".xlsx"); ;
+				string tmpFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + "_" + Path.GetFileNameWithoutExtension(filePath) + ".xlsx");
 				if (File.Exists(tmpFile)) File.Delete(tmpFile);
 				FileInfo newTmpFile = new FileInfo(tmpFile);
 				wsnameCheck = "";
@@ -276,10 +276,10 @@ namespace AQFramework.Data
 							if (isXLS2003)
 							{
 								//it's a date
-								if (value.GetType() != null && (value.GetType()) == typeof(double) && (oSheet as Worksheet).Cells[iRow, iCol].FormatString != null && (oSheet as Worksheet).Cells[iRow, iCol].FormatString.Contains(@"/yy"))
+								if (value.GetType() != null && value.GetType() == typeof(double) && (oSheet as Worksheet).Cells[iRow, iCol].FormatString != null && (oSheet as Worksheet).Cells[iRow, iCol].FormatString.Contains(@"/yy"))
 								{
 
-									double d = (double)(value as double?).GetValueOrDefault();
+									double d = (value as double?).GetValueOrDefault();
 									if (d != 0)
 									{
 										var format = (oSheet as Worksheet).Cells[iRow, iCol].FormatString;
@@ -299,7 +299,7 @@ namespace AQFramework.Data
 								//it's a date
 								if (value.GetType() != null && value.GetType() == typeof(double) && ((oSheet as ExcelWorksheet).Cells[iRow, iCol].Style != null && (oSheet as ExcelWorksheet).Cells[iRow, iCol].Style.Numberformat.Format.Contains(@"/yy") || (oSheet as ExcelWorksheet).Column(iCol).Style != null && (oSheet as ExcelWorksheet).Column(iCol).Style.Numberformat.Format.Contains(@"/yy")))
 								{
-									double d = (double)(value as double?).GetValueOrDefault();
+									double d = (value as double?).GetValueOrDefault();
 									if (d != 0)
 									{
 										var format = (oSheet as ExcelWorksheet).Cells[iRow, iCol].Style.Numberformat.Format.Contains(@"/yy") ? (oSheet as ExcelWorksheet).Cells[iRow, iCol].Style.Numberformat.Format : (oSheet as ExcelWorksheet).Column(iCol).Style.Numberformat.Format;
@@ -410,7 +410,7 @@ namespace AQFramework.Data
 					else
 						workSheet = package.Workbook.Worksheets.First();
 					DataTable dt = new DataTable(workSheet.Name);
-					if ((workSheet.Dimension == null)) return dt;
+					if (workSheet.Dimension == null) return dt;
 					var start = workSheet.Dimension.Start;
 					var end = workSheet.Dimension.End;
 					createDataTables(dt, workSheet, start.Row, end.Row, start.Column, end.Column, hasHeader);

@@ -129,8 +129,8 @@ namespace AQFramework.Data
 									if (IsPrintHeader) worksheetxls.Cells[0, i] = new Cell(dt.Columns[i].ColumnName);
 
 									int rowstep = IsPrintHeader ? 1 : 0;
-									for (int j1 = 0; j1 < dt.Rows.Count; j1++)
-									{ if (dt.Rows[j1][i] != null) if (dt.Rows[j1][i] != DBNull.Value) worksheetxls.Cells[j1 + rowstep, i] = new Cell(dt.Rows[j1][i]); }
+									for (int iRow = 0; iRow < dt.Rows.Count; iRow++)
+									{ if (dt.Rows[iRow][i] != null) if (dt.Rows[iRow][i] != DBNull.Value) worksheetxls.Cells[iRow + rowstep, i] = new Cell(dt.Rows[iRow][i]); }
 								}
 
 								workbookxls.Worksheets.Add(worksheetxls);
@@ -165,33 +165,32 @@ namespace AQFramework.Data
 
 		public static void ToCsv(DataTable dtInput, string filename, bool IsPrintHeader = true)
 		{
-			DataTable dt = dtInput;
 			using (StreamWriter sw = new StreamWriter(filename, false))
 			{
-				String str = "", str1 = "", strHeader = "";
-				for (int k = 0; k < dt.Columns.Count; k++)
+				String strLine = "", strValue = "", strHeader = "";
+				for (int k = 0; k < dtInput.Columns.Count; k++)
 				{
-					strHeader += (dt.Columns[k].ColumnName.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + dt.Columns[k].ColumnName.Replace("\"", "\"\"") + "\"" : dt.Columns[k].ColumnName) + ",";
+					strHeader += (dtInput.Columns[k].ColumnName.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + dtInput.Columns[k].ColumnName.Replace("\"", "\"\"") + "\"" : dtInput.Columns[k].ColumnName) + ",";
 				}
 				if (IsPrintHeader)
 					sw.WriteLine(strHeader);
-				for (int i = 0; i < dt.Rows.Count; i++)
+				for (int i = 0; i < dtInput.Rows.Count; i++)
 				{
-					str = "";
-					str1 = "";
-					for (int j = 0; j < dt.Rows[i].ItemArray.Length; j++)
+					strLine = "";
+					strValue = "";
+					for (int j = 0; j < dtInput.Rows[i].ItemArray.Length; j++)
 					{
-						str1 = dt.Rows[i][j].ToString();
-						if (str1 == null) { str1 = ""; }
-						if (str1.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0)
+						strValue = dtInput.Rows[i][j].ToString();
+						if (strValue == null) { strValue = ""; }
+						if (strValue.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0)
 						{
-							str1 = "\""
-							+ str1.Replace("\"", "\"\"") +
+							strValue = "\""
+							+ strValue.Replace("\"", "\"\"") +
 							"\"";
 						}
-						str += str1 + ",";
+						strLine += strValue + ",";
 					}
-					sw.WriteLine(str);
+					sw.WriteLine(strLine);
 				}
 			}
 		}

@@ -21,16 +21,15 @@ namespace AQFramework.Utilities
 		/// <returns></returns>
 		public static string GetParentCurrentExePath()
 		{
-			string firstPath = GetCurrentExePath();
-			string secondPath = firstPath.Substring(0, firstPath.LastIndexOf(Path.DirectorySeparatorChar));
-			return secondPath;
+			string exePath = GetCurrentExePath();
+			return exePath.Substring(0, exePath.LastIndexOf(Path.DirectorySeparatorChar));
 		}
 
 
 		/// <summary>
 		/// Kiêm tra sự tồn tại của 1 file và tạo mới nếu không có.
 		/// </summary>
-		/// <param Name="FilePath">Đường dẫn tuyệt đối đến file</param>
+		/// <param name="FilePath">Đường dẫn tuyệt đối đến file</param>
 		/// <returns></returns>
 		public static bool CreateNotExistFile(string FilePath)
 		{
